@@ -1,0 +1,22 @@
+// Stand-in for the maker's client framework, written from the update manager plug-in's calls.
+using System;
+using Torritix.Client.Framework.AutoUpdate.Interfaces;
+
+namespace Torritix.Client.Framework.AutoUpdate.Common
+{
+    /// <summary>
+    /// One queued installer and its reboot settings.
+    /// </summary>
+    [Serializable]
+    public class ExecutionInfo
+    {
+        public string FilePath { get; set; }
+        public string Arguments { get; set; }
+        public string Hash { get; set; }
+        public HashType HashType { get; set; }
+        public bool RebootEnabled { get; set; }
+        public int SnoozeNagFrequency { get; set; }
+        public int ForceRebootTime { get; set; }
+        public int MaxSnoozes { get; set; }
+    }
+}

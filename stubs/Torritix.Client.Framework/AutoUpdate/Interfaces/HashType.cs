@@ -1,0 +1,8 @@
+// Stand-in for the maker's client framework, written from the update manager plug-in's calls.
+namespace Torritix.Client.Framework.AutoUpdate.Interfaces
+{
+    public enum HashType
+    {
+        SHA256
+    }
+}
