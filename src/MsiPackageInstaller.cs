@@ -37,7 +37,7 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
             ReturnCode = -1;
             // An absolute path is used, so a different msiexec.exe found in the working directory
             // or on PATH is never started.
-            _MsiExecLocation = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
+            _MsiExecLocation = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "msiexec.exe"));
         }
 
         [ExcludeFromCodeCoverage]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
@@ -58,6 +59,21 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin.Tests
         }
     }
 
+    internal class TestInstaller : IApplicationInstaller, IInstallationFactory
+    {
+        public int ReturnCode { get; set; }
+
+        public bool InstallApplication()
+        {
+            return true;
+        }
+
+        public IApplicationInstaller GetInstaller(ExecutionInfo item)
+        {
+            return this;
+        }
+    }
+
     /// <summary>
     /// Writes the install queue as the component that downloads the installers does (see README).
     /// </summary>
@@ -96,6 +112,16 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin.Tests
         {
             string path = Path.Combine(Folder, name);
             File.WriteAllText(path, content);
+            return path;
+        }
+
+        /// <summary>
+        /// A shell script with its run bit, which Mono starts directly.
+        /// </summary>
+        protected string WriteScript(string name, string body)
+        {
+            string path = WriteFile(name, "#!/bin/sh\n" + body + "\n");
+            Process.Start("chmod", "+x " + path).WaitForExit();
             return path;
         }
 
