@@ -35,8 +35,9 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
             AbsolutePath = installer.FilePath;
             RunSilent = true;
             ReturnCode = -1;
-            // An absolute path is used, so a different msiexec.exe found in the working directory
-            // or on PATH is never started.
+            // An absolute path is used, so a different msiexec.exe found in the package's working
+            // directory or on PATH is never started. Where SystemDirectory is empty (Mono), it is
+            // the msiexec.exe of the current directory.
             _MsiExecLocation = Path.GetFullPath(Path.Combine(Environment.SystemDirectory, "msiexec.exe"));
         }
 

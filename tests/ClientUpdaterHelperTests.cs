@@ -62,16 +62,14 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin.Tests
         {
             Assert.Empty(_Helper.OrganizeInstallCandidates(Product + "Missing"));
 
+            // The queue was encrypted with another salt than the one stored beside it.
             InstallQueue.Write(Product, new byte[] { 1, 2, 3 }, new ExecutionInfo { FilePath = "first.msi" });
-            InstallQueue.Write(Product + "Other", new byte[] { 4, 5, 6 });
             Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Torritix\AutoUpdatePlugin\Bootstrapper",
                 Product + "Seed", new byte[] { 4, 5, 6 });
 
             Assert.Empty(_Helper.OrganizeInstallCandidates(Product));
-            foreach (string name in new[] { Product, Product + "Seed", Product + "Other", Product + "OtherSeed" })
-            {
-                _Helper.DeleteUsedRegistryKey(name);
-            }
+            _Helper.DeleteUsedRegistryKey(Product);
+            _Helper.DeleteUsedRegistryKey(Product + "Seed");
         }
 
         [Fact]
