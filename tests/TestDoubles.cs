@@ -17,12 +17,7 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin.Tests
 {
     internal class TestAgent : IAgent
     {
-        public TestAgent(string serviceName = "PluginTestUpdateManagerService")
-        {
-            ServiceName = serviceName;
-        }
-
-        public string ServiceName { get; }
+        public string ServiceName => "PluginTestUpdateManagerService";
         public RebootSettings RebootSettings { get; set; }
         public List<string> RestartMessages { get; } = new List<string>();
 
