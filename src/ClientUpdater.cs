@@ -34,15 +34,15 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
             _OsArchitecture = HelperMethods.GetOsArchitecture();
             ReturnCodes = new Dictionary<ExecutionInfo, MsiReturnCodes>();
             _ClientUpdaterHelper = new ClientUpdaterHelper(agent, _OsArchitecture);
-            // The second constructor skips this assignment and leaves _OsArchitecture at its
-            // default, so code built through it depends on the static name and architecture set
-            // elsewhere.
+            // The second constructor skips this assignment, so code built through it depends on the
+            // static name set elsewhere.
             UpdateManagerHelper.UpgradingProductName = UpgradingProductName;
         }
 
         public ClientUpdater(IAgent agent, ClientUpdaterHelper clientUpdaterHelper)
         {
             ServiceName = agent.ServiceName;
+            _OsArchitecture = HelperMethods.GetOsArchitecture();
             ReturnCodes = new Dictionary<ExecutionInfo, MsiReturnCodes>();
             _ClientUpdaterHelper = clientUpdaterHelper;
         }

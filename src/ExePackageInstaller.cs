@@ -76,13 +76,13 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
 
                 Log.Info("Arguments built ready to launch process for installer");
 
-                // The process object here is not disposed, unlike in the MSI installer.
-                var proc = Process.Start(startInfo);
-
-                if (proc != null)
+                using (var proc = Process.Start(startInfo))
                 {
-                    proc.WaitForExit(_InstallationTimeout);
-                    ReturnCode = proc.ExitCode;
+                    if (proc != null)
+                    {
+                        proc.WaitForExit(_InstallationTimeout);
+                        ReturnCode = proc.ExitCode;
+                    }
                 }
 
                 Log.Info(string.Format("ExePackageInstaller: installation exited with return code: {0}",
