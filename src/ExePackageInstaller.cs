@@ -111,26 +111,18 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
         {
             Log.Debug("ExePackageInstaller: Entering BuildCommandLineArgumentsForUpgrade");
 
-             string cmdLine = CommandLineOptions;
-
             Log.Debug(AbsolutePath + " " + CommandLineOptions);
             Log.Debug("ExePackageInstaller: Exiting BuildCommandLineArgumentsForUpgrade");
 
-            return cmdLine;
+            return CommandLineOptions;
         }
 
        
         private bool IsValidCommandArgument(string cmd)
         {
-            bool processCommandResult = false;
             // Only letters, digits, '-', whitespace, . : / \ = * and double quotes are allowed. An
             // empty string does not match because of the '+'.
-            if (Regex.IsMatch(cmd, @"^[a-zA-Z0-9-\s.:/\\=*""]+$"))
-            {
-                processCommandResult = true;
-            }
-
-            return processCommandResult;
+            return Regex.IsMatch(cmd, @"^[a-zA-Z0-9-\s.:/\\=*""]+$");
         }
 
         #endregion

@@ -119,13 +119,7 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
 
         private bool IsValidCommandArgument(string cmd)
         {
-            bool processCommandResult = false;
-            if (Regex.IsMatch(cmd, @"^[a-zA-Z0-9-\s.:/\\=*""]+$"))
-            {
-                processCommandResult = true;
-            }
-
-            return processCommandResult;
+            return Regex.IsMatch(cmd, @"^[a-zA-Z0-9-\s.:/\\=*""]+$");
         }
 
         #endregion
