@@ -127,13 +127,11 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
                             // it runs. A mismatch means the file is not executed.
                             if (CompareCheckSums(execItem))
                             {
-                                bool installResult = installer.InstallApplication();
-                                if (installResult)
+                                if (installer.InstallApplication())
                                 {
-                                    var code = (MsiReturnCodes)installer.ReturnCode;
                                     // Dictionary.Add throws on a duplicate ExecutionInfo key,
                                     // which the generic catch then logs for that item.
-                                    returnCodes.Add(execItem, code);
+                                    returnCodes.Add(execItem, (MsiReturnCodes)installer.ReturnCode);
                                 }
                             }
                             else
@@ -202,7 +200,7 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
         public void TriggerRestart(Dictionary<ExecutionInfo, MsiReturnCodes> returnCodes, string productName)
         {
             // 3010 is the Windows Installer code for success with a restart required.
-            bool rebootRequired = returnCodes.Any(x => (int)x.Value == 3010);
+            bool rebootRequired = returnCodes.Any(x => x.Value == MsiReturnCodes.RebootRequired);
             Log.Info("Inside TriggerRestart");
 
             if (rebootRequired)
@@ -211,7 +209,7 @@ namespace Torritix.Client.Framework.UpdateManager.Plugin
                 {
                     // When several items returned 3010, only the first one's reboot flag and
                     // timings are used.
-                    ExecutionInfo execInfo = returnCodes.FirstOrDefault(item => (int)item.Value == 3010).Key;
+                    ExecutionInfo execInfo = returnCodes.FirstOrDefault(item => item.Value == MsiReturnCodes.RebootRequired).Key;
 
                     if (execInfo.RebootEnabled)
                     {
